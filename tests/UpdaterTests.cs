@@ -120,7 +120,8 @@ public sealed class UpdaterTests : IDisposable
         {
             using (process)
             {
-                if (process.MainModule.FileName.StartsWith(folder + "/"))
+                // An exited stand-in that is not yet reaped has no main module.
+                if (process.MainModule?.FileName.StartsWith(folder + "/") == true)
                 {
                     found.Add(process.Id);
                 }
