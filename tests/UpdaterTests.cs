@@ -69,7 +69,9 @@ public sealed class UpdaterTests : IDisposable
     {
         foreach (Process process in started)
         {
+            // Wait until it is reaped, so the search below cannot find it while it dies.
             process.Kill();
+            process.WaitForExit();
             process.Dispose();
         }
         foreach (int id in Instances(data))
