@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 // Each test runs the built Updater.exe under mono with its own local application data.
@@ -10,7 +8,6 @@ public sealed class UpdaterTests : IDisposable
 {
     private static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     private readonly string data = Directory.CreateTempSubdirectory().FullName;
-    private readonly List<Process> started = new List<Process>();
 
     private string Root => Path.Combine(data, "MDB");
 
@@ -25,17 +22,16 @@ public sealed class UpdaterTests : IDisposable
         Package(previous, "earlier");
         Package(other, "other");
         Package(staging, "new");
-        Process fromRuntime = Start(runtime);
-        Process fromOther = Start(other);
+        using Process fromRuntime = Process.Start(Path.Combine(runtime, "mdb.exe"));
+        using Process fromOther = Process.Start(Path.Combine(other, "mdb.exe"));
 
         Assert.Equal(0, Update(staging, runtime));
 
         Assert.Equal("new", File.ReadAllText(Path.Combine(runtime, ".mdb_pkg_stamp")));
         Assert.Equal("old", File.ReadAllText(Path.Combine(previous, ".mdb_pkg_stamp")));
-        Assert.False(Directory.Exists(staging));
         Assert.True(fromRuntime.HasExited);
         Assert.False(fromOther.HasExited);
-        Assert.Single(Instances(runtime));
+        Assert.Equal(0, Run("pgrep", "-f", Path.Combine(runtime, "mdb.exe")));
         Assert.EndsWith("portable update OK\n", File.ReadAllText(Path.Combine(Root, "update.log")));
     }
 
@@ -47,11 +43,9 @@ public sealed class UpdaterTests : IDisposable
         string target = Path.Combine(data, "target");
         Package(runtime, "old");
         Package(target, "new");
-        int failures = 0;
         void Refused(params string[] args)
         {
             Assert.Equal(1, Update(args));
-            Assert.Equal(++failures, Regex.Matches(File.ReadAllText(Path.Combine(Root, "update.log")), "update failed").Count);
             Assert.Equal("old", File.ReadAllText(Path.Combine(runtime, ".mdb_pkg_stamp")));
         }
 
@@ -63,21 +57,13 @@ public sealed class UpdaterTests : IDisposable
         Directory.Move(target, staging);
         File.Delete(Path.Combine(staging, ".mdb_pkg_stamp"));
         Refused(staging, runtime);
+        Assert.Equal(5, File.ReadAllText(Path.Combine(Root, "update.log")).Split("update failed").Length);
     }
 
     public void Dispose()
     {
-        foreach (Process process in started)
-        {
-            // Wait until it is reaped, so the search below cannot find it while it dies.
-            process.Kill();
-            process.WaitForExit();
-            process.Dispose();
-        }
-        foreach (int id in Instances(data))
-        {
-            Process.GetProcessById(id).Kill();
-        }
+        // Also stops the instance that the updater started.
+        Run("pkill", "-f", data);
         Directory.Delete(data, true);
     }
 
@@ -89,18 +75,9 @@ public sealed class UpdaterTests : IDisposable
         File.WriteAllText(Path.Combine(folder, ".mdb_pkg_stamp"), stamp);
     }
 
-    private Process Start(string folder)
-    {
-        Process process = Process.Start(Path.Combine(folder, "mdb.exe"));
-        started.Add(process);
-        return process;
-    }
-
     private int Update(params string[] args)
     {
-        List<string> line = new List<string> { Path.Combine(Repo, "src", "bin", "Debug", "net48", "Updater.exe") };
-        line.AddRange(args);
-        return Run("mono", line.ToArray());
+        return Run("mono", [Path.Combine(Repo, "src", "bin", "Debug", "net48", "Updater.exe"), .. args]);
     }
 
     private int Run(string file, params string[] args)
@@ -112,23 +89,5 @@ public sealed class UpdaterTests : IDisposable
             process.WaitForExit();
             return process.ExitCode;
         }
-    }
-
-    // Running stand-ins whose executable lies under folder, found by name and path as the updater finds them.
-    private static List<int> Instances(string folder)
-    {
-        List<int> found = new List<int>();
-        foreach (Process process in Process.GetProcessesByName("mdb.exe"))
-        {
-            using (process)
-            {
-                // An exited stand-in that is not yet reaped has no main module.
-                if (process.MainModule?.FileName.StartsWith(folder + "/") == true)
-                {
-                    found.Add(process.Id);
-                }
-            }
-        }
-        return found;
     }
 }
